@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace WpfOpenGLSubwindowing;
+
+public partial class App : Application
+{
+}
