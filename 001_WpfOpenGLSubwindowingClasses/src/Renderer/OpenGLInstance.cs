@@ -89,7 +89,7 @@ public class OpenGLInstance
         _axisLines.Create(length: 5f);
 
         // Setup Camera
-        OrbitCamera.Initialize(position: new Vector3(-5f, -3f, 5f), up: Vector3.UnitY);
+        OrbitCamera.Initialize(initialPosition: new Vector3(-5f, -3f, 5f), worldUp: Vector3.UnitY);
 
         _initialized = true;
     }
@@ -211,7 +211,7 @@ public class OpenGLInstance
         if (Models.Any(x => x.Path == path))
             return;
 
-        ModelLoader modelLoader = new ModelLoader(flipUVs: false, debug: false);
+        ModelLoader modelLoader = new ModelLoader(logging: false, logToDebug: false);
 
         Model model = null;
         try
@@ -265,7 +265,7 @@ public class OpenGLInstance
         if (Models.Any(x => x.Path == path))
             return;
 
-        ModelLoader modelLoader = new ModelLoader(flipUVs: false, debug: false);
+        ModelLoader modelLoader = new ModelLoader(logging: false, logToDebug: false);
 
         Model model;
         try
