@@ -46,17 +46,18 @@ public sealed class OffscreenGl : IBindingsContext, IDisposable
         _context = eglCreateContext(_display, configs[0], 0, new[] { 0x3098, 4, 0x30FB, 5, 0x30FD, 0x1, EGL_NONE });
         if (_surface == 0 || _context == 0)
             throw new InvalidOperationException("EGL could not create the pbuffer or the context");
-        Acquire();
+        MakeCurrent();
         GL.LoadBindings(this);
         _readPixels = Marshal.GetDelegateForFunctionPointer<ReadPixelsProc>(GetProcAddress("glReadPixels"));
     }
 
-    public static OffscreenGl Acquire()
+    public static OffscreenGl Acquire() => Shared.Value.MakeCurrent();
+
+    private OffscreenGl MakeCurrent()
     {
-        var gl = Shared.Value;
-        if (!eglMakeCurrent(gl._display, gl._surface, gl._surface, gl._context))
+        if (!eglMakeCurrent(_display, _surface, _surface, _context))
             throw new InvalidOperationException("eglMakeCurrent failed");
-        return gl;
+        return this;
     }
 
     public nint GetProcAddress(string procName) => eglGetProcAddress(procName);
