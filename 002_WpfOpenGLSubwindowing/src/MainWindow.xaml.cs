@@ -59,6 +59,7 @@ public partial class MainWindow : Window
 
         _glTop?.Close();
         SecondaryGLInstance?.Close();
+        (DataContext as MainWindowViewModel)?.ClosingGLCommand.Execute(OpenTkControl);
     }
 
     public Action<TimeSpan> Render;
