@@ -3,6 +3,7 @@ using OpenTK.Mathematics;
 using WpfOpenGLSubwindowingClasses.Camera;
 using WpfOpenGLSubwindowingClasses.ModelHandling;
 using WpfOpenGLSubwindowingClasses.Renderer;
+using WpfOpenGLSubwindowingClasses.Shader;
 using Xunit;
 using static WpfOpenGLSubwindowing.Tests.ModelLoadingTests;
 
@@ -149,5 +150,25 @@ public class RenderTests
         Texture texture = TextureManager.LoadTextureFromFile(png);
         Assert.NotEqual(0, texture.Handle);
         Assert.Same(texture, TextureManager.LoadTextureFromFile(png));
+    }
+
+    [Fact]
+    public void Shader_LogsACompileFailureInsteadOfThrowing()
+    {
+        using var gl = OffscreenGl.Acquire();
+        string broken = Path.Combine(Directory.CreateTempSubdirectory().FullName, "broken.frag");
+        File.WriteAllText(broken, "#version 330 core\nvoid main( {\n");
+        var log = new StringWriter();
+        TextWriter console = Console.Out;
+        Console.SetOut(log);
+        try
+        {
+            new Shader(Path.Combine(AppContext.BaseDirectory, "Shaders", "BasicShader.vert"), broken, logging: true).Dispose();
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        Assert.Contains("Error compiling FragmentShader", log.ToString());
     }
 }

@@ -56,7 +56,7 @@ public static class Wgl
     private static extern bool SetPixelFormat(nint hdc, int format, ref PIXELFORMATDESCRIPTOR pfd);
 
     [DllImport("opengl32.dll")]
-    public static extern nint wglCreateContext(nint hdc);
+    private static extern nint wglCreateContext(nint hdc);
 
     [DllImport("opengl32.dll")]
     public static extern bool wglMakeCurrent(nint hdc, nint hglrc);
@@ -65,10 +65,10 @@ public static class Wgl
     public static extern bool wglDeleteContext(nint hglrc);
 
     [DllImport("opengl32.dll")]
-    public static extern bool wglShareLists(nint hglrc1, nint hglrc2);
+    private static extern bool wglShareLists(nint hglrc1, nint hglrc2);
 
     [DllImport("opengl32.dll", CharSet = CharSet.Ansi)]
-    public static extern nint wglGetProcAddress(string name);
+    internal static extern nint wglGetProcAddress(string name);
 
     /// <summary>
     /// Chooses and sets a double-buffered RGBA OpenGL pixel format with the given bits. A DC takes a
