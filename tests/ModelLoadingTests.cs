@@ -13,11 +13,10 @@ public class ModelLoadingTests
 {
     internal static string Data(string name) => Path.Combine(AppContext.BaseDirectory, "Data", name);
 
-    internal static OpenGLInstance NewInstance()
-    {
-        string Shader(string name) => Path.Combine(AppContext.BaseDirectory, "Shaders", name);
-        return new OpenGLInstance(Shader("BasicShader.vert"), Shader("BasicShader.frag"), Shader("ColorShader.vert"), Shader("ColorShader.frag"));
-    }
+    internal static string ShaderPath(string name) => Path.Combine(AppContext.BaseDirectory, "Shaders", name);
+
+    internal static OpenGLInstance NewInstance() =>
+        new OpenGLInstance(ShaderPath("BasicShader.vert"), ShaderPath("BasicShader.frag"), ShaderPath("ColorShader.vert"), ShaderPath("ColorShader.frag"));
 
     [Fact]
     public void LoadModel_CentresAndScalesToRadiusTwoAndFocusesTheCamera_AndAMissingFileChangesNothing()

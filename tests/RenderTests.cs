@@ -163,7 +163,7 @@ public class RenderTests
         Console.SetOut(log);
         try
         {
-            new Shader(Path.Combine(AppContext.BaseDirectory, "Shaders", "BasicShader.vert"), broken, logging: true).Dispose();
+            new Shader(ShaderPath("BasicShader.vert"), broken, logging: true).Dispose();
         }
         finally
         {

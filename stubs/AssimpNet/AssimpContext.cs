@@ -53,9 +53,8 @@ namespace Assimp
                         current ??= DefaultMaterial(materials);
                         if (!meshes.TryGetValue(current, out var entry))
                         {
-                            if (!scene.Materials.Contains(current))
-                                scene.Materials.Add(current);
-                            entry = (new Mesh { Name = current.Name, MaterialIndex = scene.Materials.IndexOf(current) }, new List<int>());
+                            scene.Materials.Add(current);
+                            entry = (new Mesh { Name = current.Name, MaterialIndex = scene.Materials.Count - 1 }, new List<int>());
                             meshes[current] = entry;
                             scene.Meshes.Add(entry.mesh);
                         }

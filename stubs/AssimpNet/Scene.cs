@@ -8,7 +8,6 @@ namespace Assimp
     [System.Flags]
     public enum PostProcessSteps
     {
-        None = 0,
         CalculateTangentSpace = 0x1,
         JoinIdenticalVertices = 0x2,
         Triangulate = 0x8,
