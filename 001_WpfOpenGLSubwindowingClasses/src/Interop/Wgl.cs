@@ -4,7 +4,8 @@ using System.Runtime.InteropServices;
 namespace WpfOpenGLSubwindowingClasses.Interop;
 
 /// <summary>
-/// The Win32 and WGL calls OpenGlHwndHost makes for its child window and context. Windows only.
+/// The Win32 and WGL calls OpenGlHwndHost and the GLWpfControl stand-in make for their windows and
+/// contexts. Windows only.
 /// </summary>
 public static class Wgl
 {
