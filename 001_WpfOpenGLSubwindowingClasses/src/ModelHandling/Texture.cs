@@ -109,7 +109,7 @@ namespace WpfOpenGLSubwindowingClasses.ModelHandling
                 Handle = 0;
             }
         }
-        private static void Log(string message, bool logging, bool logToDebug)
+        internal static void Log(string message, bool logging, bool logToDebug)
         {
             if (logging && !logToDebug)
                 Console.WriteLine(message);

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using OpenTK.Graphics.OpenGL4;
 using OpenTK.Mathematics;
+using WpfOpenGLSubwindowingClasses.ModelHandling;
 
 namespace WpfOpenGLSubwindowingClasses.Shader
 {
@@ -28,7 +29,7 @@ namespace WpfOpenGLSubwindowingClasses.Shader
 
             GL.GetProgram(Handle, GetProgramParameterName.LinkStatus, out int linked);
             if (linked == 0)
-                Log($"Error linking shader program '{vertexPath}', '{fragmentPath}': {GL.GetProgramInfoLog(Handle)}", logging, logToDebug);
+                Texture.Log($"Error linking shader program '{vertexPath}', '{fragmentPath}': {GL.GetProgramInfoLog(Handle)}", logging, logToDebug);
 
             // The program keeps what it needs, so the shader objects can go.
             GL.DetachShader(Handle, vertex);
@@ -45,7 +46,7 @@ namespace WpfOpenGLSubwindowingClasses.Shader
 
             GL.GetShader(shader, ShaderParameter.CompileStatus, out int compiled);
             if (compiled == 0)
-                Log($"Error compiling {type} '{path}': {GL.GetShaderInfoLog(shader)}", logging, logToDebug);
+                Texture.Log($"Error compiling {type} '{path}': {GL.GetShaderInfoLog(shader)}", logging, logToDebug);
             return shader;
         }
 
@@ -94,12 +95,6 @@ namespace WpfOpenGLSubwindowingClasses.Shader
                 GL.DeleteProgram(Handle);
                 Handle = 0;
             }
-        }
-
-        private static void Log(string message, bool logging, bool logToDebug)
-        {
-            if (logging && !logToDebug)
-                Console.WriteLine(message);
         }
     }
 }
