@@ -33,11 +33,13 @@ public class RenderTests
     private static bool Red(byte r, byte g, byte b) => r > 80 && g < 30 && b < 30;
 
     [Fact]
-    public void Render_ClearsToBackgroundColor_AndShowsAChangeInTheNextFrame()
+    public void Render_ClearsToBackgroundColorWithTheCameraAtItsStart_AndShowsAChangeInTheNextFrame()
     {
         using var gl = OffscreenGl.Acquire();
         var instance = Rendered();
         Assert.Equal(((byte)255, (byte)255, (byte)255), gl.Pixel(Centre, Centre));
+        // The first frame places the camera at its start position.
+        Assert.True((OrbitCamera.Position - new Vector3(-5f, -3f, 5f)).Length < 1e-4f, $"camera at {OrbitCamera.Position.X}, {OrbitCamera.Position.Y}, {OrbitCamera.Position.Z}");
 
         instance.BackgroundColor = new Color4(0f, 0f, 1f, 1f);
         instance.Render();

@@ -48,7 +48,7 @@ namespace WpfOpenGLSubwindowingClasses.Camera
             WorldUp = worldUp;
             OrbitRadius = (initialPosition - Target).Length;
             if (OrbitRadius < 0.1f) OrbitRadius = 0.1f;
-            Vector3 direction = Vector3.Normalize(initialPosition - Target);
+            Vector3 direction = Vector3.Normalize(Target - initialPosition);
             Pitch = MathHelper.RadiansToDegrees(MathF.Asin(direction.Y));
             Pitch = Math.Clamp(Pitch, -89.0, 89.0);
             Yaw = MathHelper.RadiansToDegrees(MathF.Atan2(direction.Z, direction.X));
