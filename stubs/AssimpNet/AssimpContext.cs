@@ -9,10 +9,13 @@ using Assimp.Configs;
 
 namespace Assimp
 {
-    public class AssimpContext
+    public class AssimpContext : IDisposable
     {
         /// <summary>The settings only tune other importers, so they are not kept.</summary>
         public void SetConfig(PropertyConfig config) { }
+
+        /// <summary>This importer holds nothing between calls, so there is nothing to release.</summary>
+        public void Dispose() { }
 
         /// <summary>
         /// Throws for a file that is not OBJ or can't be read. One mesh per material used; faces

@@ -133,6 +133,9 @@ public class OpenGlHwndHost : HwndHost
         if (_hglrc != IntPtr.Zero)
         {
             Wgl.wglDeleteContext(_hglrc);
+            // A later host then becomes the master instead of sharing with a deleted context.
+            if (s_sharedMasterCtx == _hglrc)
+                s_sharedMasterCtx = IntPtr.Zero;
             _hglrc = IntPtr.Zero;
         }
 

@@ -39,7 +39,7 @@ namespace WpfOpenGLSubwindowingClasses.ModelHandling
             // Texture paths from the material are resolved against this folder.
             string baseDir = Path.GetDirectoryName(objPath)!;
 
-            var context = new AssimpContext();
+            using var context = new AssimpContext();
 
             // Global import properties for better FBX handling
             context.SetConfig(new Assimp.Configs.FBXImportCamerasConfig(false));
@@ -62,13 +62,12 @@ namespace WpfOpenGLSubwindowingClasses.ModelHandling
 
             try
             {
-                // Importer exceptions are swallowed; a failed import ends in the
-                // InvalidOperationException below.
+                // A failed import ends in an InvalidOperationException that carries its cause.
                 scene = context.ImportFile(objPath, postProcessSteps);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                throw new InvalidOperationException($"Import failed: {ex.Message}", ex);
             }
 
             if (scene == null || scene.MeshCount == 0)
@@ -192,7 +191,7 @@ namespace WpfOpenGLSubwindowingClasses.ModelHandling
                     }
 
                     // Diffuse texture
-                    string? diffusePath = TryResolveTexturePath(mat, TextureType.Diffuse, baseDir);
+                    string? diffusePath = TryResolveTexturePath(mat, TextureType.Diffuse, baseDir, Logging, LogToDebug);
                     if (diffusePath != null)
                     {
                         // The path is kept even without loading, so the texture can be loaded
@@ -217,7 +216,7 @@ namespace WpfOpenGLSubwindowingClasses.ModelHandling
                     }
 
                     // Specular texture
-                    string? specularPath = TryResolveTexturePath(mat, TextureType.Specular, baseDir);
+                    string? specularPath = TryResolveTexturePath(mat, TextureType.Specular, baseDir, Logging, LogToDebug);
                     if (specularPath != null)
                     {
                         mesh.SpecularTexturePath = specularPath;
@@ -235,9 +234,9 @@ namespace WpfOpenGLSubwindowingClasses.ModelHandling
                             }
                         }
                     }
-
-                    meshes.Add(mesh);
                 }
+
+                meshes.Add(mesh);
             }
             return new Model(objPath, meshes);
         }
@@ -333,14 +332,18 @@ namespace WpfOpenGLSubwindowingClasses.ModelHandling
             return null;
         }
         /// <summary>
-        /// Writes to the console only when Logging is on and LogToDebug is off; with LogToDebug on
-        /// nothing is written.
+        /// Writes only when Logging is on: to the debug output with LogToDebug on, else to the
+        /// console.
         /// </summary>
         private void Log(string message)
         {
             if (Logging && !LogToDebug)
             {
                 Console.WriteLine(message);
+            }
+            else if (Logging)
+            {
+                System.Diagnostics.Debug.WriteLine(message);
             }
         }
 
@@ -349,6 +352,10 @@ namespace WpfOpenGLSubwindowingClasses.ModelHandling
             if (logging && !logToDebug)
             {
                 Console.WriteLine(message);
+            }
+            else if (logging)
+            {
+                System.Diagnostics.Debug.WriteLine(message);
             }
         }
     }

@@ -113,6 +113,8 @@ namespace WpfOpenGLSubwindowingClasses.ModelHandling
         {
             if (logging && !logToDebug)
                 Console.WriteLine(message);
+            else if (logging)
+                System.Diagnostics.Debug.WriteLine(message);
         }
     }
 
