@@ -337,26 +337,12 @@ namespace WpfOpenGLSubwindowingClasses.ModelHandling
         /// </summary>
         private void Log(string message)
         {
-            if (Logging && !LogToDebug)
-            {
-                Console.WriteLine(message);
-            }
-            else if (Logging)
-            {
-                System.Diagnostics.Debug.WriteLine(message);
-            }
+            Texture.Log(message, Logging, LogToDebug);
         }
 
         private static void Log(string message, bool logging, bool logToDebug)
         {
-            if (logging && !logToDebug)
-            {
-                Console.WriteLine(message);
-            }
-            else if (logging)
-            {
-                System.Diagnostics.Debug.WriteLine(message);
-            }
+            Texture.Log(message, logging, logToDebug);
         }
     }
 }
