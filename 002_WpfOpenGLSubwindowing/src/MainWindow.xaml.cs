@@ -131,7 +131,7 @@ public partial class MainWindow : Window
 
         OrbitCamera.Width = width;
         OrbitCamera.Height = height;
-        float aspect = height > 0 ? (float)width / (float)height : 1.0f;
+        float aspect = height > 0 ? (float)width / height : 1.0f;
 
         // Zoom is kept in degrees and converted to radians for the projection field of view.
         OrbitCamera.UpdateProjection(OpenTK.Mathematics.MathHelper.DegreesToRadians(OrbitCamera.Zoom), aspect);

@@ -107,8 +107,8 @@ namespace WpfOpenGLSubwindowingClasses.Camera
             Point pos = e.GetPosition(element);
             if (IsLeftMousePressed)
             {
-                var xoffset = (double)pos.X - _lastX;
-                var yoffset = (double)pos.Y - _lastY;
+                var xoffset = pos.X - _lastX;
+                var yoffset = pos.Y - _lastY;
                 ProcessMouseMovement(xoffset, yoffset);
             }
 

@@ -40,7 +40,7 @@ namespace WpfOpenGLSubwindowingClasses.ModelHandling
             catch (Exception ex)
             {
                 if (ex is System.ExecutionEngineException)
-                    Log($"This is exception should not be thrown by runtime anymore -> unexpected!", logging, logToDebug);
+                    Log("This is exception should not be thrown by runtime anymore -> unexpected!", logging, logToDebug);
             }
             GL.ActiveTexture(TextureUnit.Texture0);
             GL.BindTexture(TextureTarget.Texture2D, texHandle);
