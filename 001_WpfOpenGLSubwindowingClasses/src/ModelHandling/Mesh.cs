@@ -91,9 +91,8 @@ namespace WpfOpenGLSubwindowingClasses.ModelHandling
 
             // Vertices
             GL.BindBuffer(BufferTarget.ArrayBuffer, _vbo);
-            var vertSize  = Unsafe.SizeOf<Vertex>();
             // For example, 100 vertices give 100 × 44 = 4400 bytes.
-            var vertBytes = Vertices.Length * vertSize;
+            var vertBytes = Vertices.Length * Unsafe.SizeOf<Vertex>();
             GL.BufferData(BufferTarget.ArrayBuffer, vertBytes, Vertices, BufferUsageHint.StaticDraw);
 
             // Indices

@@ -270,8 +270,7 @@ public class OpenGLInstance
         Model model;
         try
         {
-            var result = await Task.Run(() => modelLoader.Load(path, false));
-            model = result;
+            model = await Task.Run(() => modelLoader.Load(path, false));
         }
         catch
         {
