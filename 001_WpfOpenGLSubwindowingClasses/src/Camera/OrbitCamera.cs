@@ -170,7 +170,7 @@ namespace WpfOpenGLSubwindowingClasses.Camera
         {
             // One wheel notch reports 120, so with ScrollSpeed 0.1 each forward notch brings the
             // camera 0.1 closer, down to MinOrbitRadius.
-            float zoomDelta = yoff / 120.0f;
+            float zoomDelta = yoff / Mouse.MouseWheelDeltaForOneLine;
             OrbitRadius -= zoomDelta * ScrollSpeed;
             OrbitRadius = Math.Clamp(OrbitRadius, MinOrbitRadius, MaxOrbitRadius);
             RecalculateCameraPositionAndVectors();
